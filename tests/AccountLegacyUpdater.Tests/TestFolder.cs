@@ -29,12 +29,13 @@ public sealed class TestFolder : IDisposable
     public static string WriteAddon(string addonPath, string version, string wowInterface = AppConstants.RequiredWowInterface)
     {
         Directory.CreateDirectory(addonPath);
-        File.WriteAllText(
-            Path.Combine(addonPath, AppConstants.AddonTocName),
-            $"## Interface: {wowInterface}\n## Title: {AppConstants.AddonName}\n## Version: {version}\n\n{AppConstants.AddonName}.lua\n");
+        File.WriteAllText(Path.Combine(addonPath, AppConstants.AddonTocName), TocText(version, wowInterface));
         File.WriteAllText(Path.Combine(addonPath, AppConstants.AddonName + ".lua"), $"-- {version}\n");
         return addonPath;
     }
+
+    public static string TocText(string version, string wowInterface = AppConstants.RequiredWowInterface) =>
+        $"## Interface: {wowInterface}\n## Title: {AppConstants.AddonName}\n## Version: {version}\n\n{AppConstants.AddonName}.lua\n";
 
     public string WriteStaged(string version) => WriteAddon(Path.Combine(Root, "Staged-" + version, AppConstants.AddonName), version);
 
