@@ -217,7 +217,7 @@ public sealed class AddonUpdater(string dataRoot, HttpClient httpClient, string 
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or IOException)
         {
-            throw new UpdaterException($"The {name} could not be downloaded from {uri}: {exception.Message}", exception);
+            throw new UpdaterException($"The {name} could not be downloaded from {uri}: {exception.GetBaseException().Message}", exception);
         }
     }
 
