@@ -35,7 +35,7 @@ public sealed class AddonUpdater(string dataRoot, HttpClient httpClient, string 
     private static readonly JsonSerializerOptions ManifestJsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
     private readonly string _dataRoot = Path.GetFullPath(dataRoot);
 
-    public async Task<UpdateManifest> GetManifestAsync()
+    private async Task<UpdateManifest> GetManifestAsync()
     {
         var uri = ManifestValidator.ValidateHttpsUrl(manifestUrl, "manifest URL");
         var body = new MemoryStream();
@@ -57,21 +57,20 @@ public sealed class AddonUpdater(string dataRoot, HttpClient httpClient, string 
     {
         var installedVersion = ReadInstalledVersion(WowPathValidator.Validate(wowRoot, requireExecutable: true));
         var manifest = await GetManifestAsync();
-        var updaterVersion = SemanticVersion.Parse(AppConstants.UpdaterVersion);
         return new UpdateStatus(
             installedVersion,
             manifest,
             IsUpdateAvailable(installedVersion, manifest),
-            SemanticVersion.Parse(manifest.Updater!.Version).CompareTo(updaterVersion) > 0,
-            updaterVersion.CompareTo(SemanticVersion.Parse(manifest.MinimumUpdaterVersion)) < 0);
+            SemanticVersion.Parse(manifest.Updater!.Version).CompareTo(SemanticVersion.Parse(AppConstants.UpdaterVersion)) > 0,
+            IsUpdaterTooOld(manifest));
     }
 
     public async Task<UpdateResult> UpdateAsync(string wowRoot)
     {
         var (root, repaired) = PrepareGameFolder(wowRoot);
         var manifest = await GetManifestAsync();
-        var requiredUpdater = SemanticVersion.Parse(manifest.MinimumUpdaterVersion);
-        if (SemanticVersion.Parse(AppConstants.UpdaterVersion).CompareTo(requiredUpdater) < 0)
+        var installedVersion = ReadInstalledVersion(root);
+        if (IsUpdaterTooOld(manifest))
         {
             var updaterUri = new Uri(manifest.Updater!.Url!);
             var fileName = Path.GetFileName(updaterUri.AbsolutePath);
@@ -81,13 +80,12 @@ public sealed class AddonUpdater(string dataRoot, HttpClient httpClient, string 
             var updaterPath = Path.Combine(updaterFolder, fileName);
             await DownloadVerifiedAsync(manifest.Updater, "updater", updaterPath);
             return new UpdateResult(
-                $"This updater ({AppConstants.UpdaterVersion}) is too old: version {requiredUpdater} or newer is required. "
+                $"This updater ({AppConstants.UpdaterVersion}) is too old: version {manifest.MinimumUpdaterVersion} or newer is required. "
                 + $"Run the new updater {manifest.Updater.Version}, downloaded to:\n{updaterPath}",
-                ReadInstalledVersion(root),
+                installedVersion,
                 RepairedInterruptedTransaction: repaired);
         }
 
-        var installedVersion = ReadInstalledVersion(root);
         if (!IsUpdateAvailable(installedVersion, manifest))
         {
             return new UpdateResult($"{AppConstants.AddonName} {installedVersion} is up to date.", installedVersion, RepairedInterruptedTransaction: repaired);
@@ -158,6 +156,9 @@ public sealed class AddonUpdater(string dataRoot, HttpClient httpClient, string 
         var installed = SemanticVersion.TryParse(installedVersion);
         return installed is null || installed.CompareTo(SemanticVersion.Parse(manifest.Version)) < 0;
     }
+
+    private static bool IsUpdaterTooOld(UpdateManifest manifest) =>
+        SemanticVersion.Parse(AppConstants.UpdaterVersion).CompareTo(SemanticVersion.Parse(manifest.MinimumUpdaterVersion)) < 0;
 
     /// <summary>
     /// Streams the artifact to a file, refusing it as soon as more than its size arrives, then
