@@ -13,7 +13,6 @@ public sealed class BackupManagerTests
         TestFolder.WriteAddon(folder.LivePath, "1.0.0");
         var first = manager.CreateBackup(folder.WowRoot, null)!;
         Thread.Sleep(5);
-        Directory.Delete(folder.LivePath, recursive: true);
         TestFolder.WriteAddon(folder.LivePath, "1.1.0");
         var second = manager.CreateBackup(folder.WowRoot, "1.1.0")!;
 
