@@ -120,8 +120,9 @@ public sealed class AtomicAddonReplacer(Action<ReplacementCheckpoint>? checkpoin
     /// </summary>
     public bool RecoverInterruptedTransaction(string wowRoot)
     {
-        // Recovery pairs with the Replace sequence: a leftover .old folder means a run stopped
-        // between moving the old addon aside and finishing.
+        // Recovery pairs with the Replace sequence: a leftover .old folder with no live addon means
+        // a run stopped between its two moves. Beside a live addon it is only what a run that got
+        // past them, such as a verified install whose cleanup failed, left behind.
         var validatedWowRoot = WowPathValidator.Validate(wowRoot, requireExecutable: true);
         var addonsRoot = WowPathValidator.GetAddOnsPath(validatedWowRoot);
         var livePath = WowPathValidator.GetAddonPath(validatedWowRoot);
@@ -135,7 +136,7 @@ public sealed class AtomicAddonReplacer(Action<ReplacementCheckpoint>? checkpoin
             FileTree.EnsureNoReparsePoints(transaction);
         }
         var oldDirectories = transactions
-            .Where(path => path.EndsWith(".old", StringComparison.OrdinalIgnoreCase))
+            .Where(path => path.EndsWith(".old", StringComparison.OrdinalIgnoreCase) && !Directory.Exists(livePath))
             .ToArray();
         // With more than one .old folder it cannot be decided which one holds the addon to
         // restore, so the user is sent to a manual restore.

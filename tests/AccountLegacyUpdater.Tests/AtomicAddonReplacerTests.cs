@@ -50,17 +50,24 @@ public sealed class AtomicAddonReplacerTests
     }
 
     [Fact]
-    public void RecoverInterruptedTransaction_puts_a_leftover_old_folder_back_at_the_live_path()
+    public void RecoverInterruptedTransaction_puts_a_leftover_old_folder_back_only_when_the_live_path_is_empty()
     {
         using var folder = new TestFolder();
         var oldPath = Path.Combine(folder.AddOnsPath, $".AccountLegacyUpdater.{Guid.NewGuid():N}.old");
+        var replacer = new AtomicAddonReplacer();
+        // A verified install whose cleanup failed leaves .old beside the new live addon.
         TestFolder.WriteAddon(oldPath, "1.0.0");
         TestFolder.WriteAddon(folder.LivePath, "1.1.0");
 
-        Assert.True(new AtomicAddonReplacer().RecoverInterruptedTransaction(folder.WowRoot));
-
-        Assert.Equal("1.0.0", folder.LiveVersion);
+        Assert.False(replacer.RecoverInterruptedTransaction(folder.WowRoot));
+        Assert.Equal("1.1.0", folder.LiveVersion);
         Assert.Equal([folder.LivePath], Directory.GetDirectories(folder.AddOnsPath));
-        Assert.False(new AtomicAddonReplacer().RecoverInterruptedTransaction(folder.WowRoot));
+
+        // A run stopped between its two moves leaves .old and no live addon.
+        Directory.Move(folder.LivePath, oldPath);
+        Assert.True(replacer.RecoverInterruptedTransaction(folder.WowRoot));
+        Assert.Equal("1.1.0", folder.LiveVersion);
+        Assert.Equal([folder.LivePath], Directory.GetDirectories(folder.AddOnsPath));
+        Assert.False(replacer.RecoverInterruptedTransaction(folder.WowRoot));
     }
 }
