@@ -15,7 +15,7 @@ public static class ManifestValidator
     {
         ArgumentNullException.ThrowIfNull(manifest);
         // The manifest is rejected on the first failing field.
-        if (manifest.SchemaVersion != 1)
+        if (manifest.SchemaVersion != AppConstants.ManifestSchemaVersion)
             throw new UpdaterException($"The update manifest schema {manifest.SchemaVersion} is not supported.");
         if (!string.Equals(manifest.Addon, AppConstants.AddonName, StringComparison.Ordinal))
             throw new UpdaterException("The update manifest is for a different addon.");
